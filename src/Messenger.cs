@@ -23,9 +23,10 @@ namespace MacroWin_Launcher
             // a failure, about 82 seconds in the worst case.
             while (!success && attempts++ < 40)
             {
+                TcpClient client = null;
                 try
                 {
-                    TcpClient client = new TcpClient();
+                    client = new TcpClient();
                     IAsyncResult result = client.BeginConnect(IPAddress.Parse("127.0.0.1"), 24442, null, null);
 
                     bool success1 = result.AsyncWaitHandle.WaitOne(TimeSpan.FromMilliseconds(2000));
@@ -38,9 +39,9 @@ namespace MacroWin_Launcher
 
                     NetworkStream stream = client.GetStream();
 
-                    // The message is sent as raw ASCII with no length prefix, so the receiver
+                    // The message is sent as raw UTF-8 with no length prefix, so the receiver
                     // reads until the connection closes.
-                    byte[] length = Encoding.ASCII.GetBytes(message);
+                    byte[] length = Encoding.UTF8.GetBytes(message);
                     stream.Write(length, 0, length.Length);
 
                     client.Close();
@@ -49,6 +50,8 @@ namespace MacroWin_Launcher
                 }
                 catch
                 {
+                    // A failed attempt closes its socket, so that none is left open per retry.
+                    client?.Close();
                     Thread.Sleep(50);
                 }
             }

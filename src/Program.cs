@@ -94,9 +94,10 @@ namespace MacroWin_Launcher
 
                     Process.Start(GetSteamPath(), args_str.Trim());
 
-                    // Waits with no time limit until the tool's process appears, then gives it one
+                    // Waits up to about a minute until the tool's process appears, then gives it one
                     // second to start listening for messages.
-                    while (Process.GetProcessesByName("MacroWin").Length == 0)
+                    int waits = 0;
+                    while (Process.GetProcessesByName("MacroWin").Length == 0 && waits++ < 300)
                     {
                         Thread.Sleep(200);
                     }
@@ -112,7 +113,8 @@ namespace MacroWin_Launcher
                     // arguments the launcher got.
                     Process.Start("MacroWin.exe", string.Join(" ", args.Select(QuoteArgument)));
 
-                    while (Process.GetProcessesByName("MacroWin").Length == 0)
+                    int waits = 0;
+                    while (Process.GetProcessesByName("MacroWin").Length == 0 && waits++ < 300)
                     {
                         Thread.Sleep(200);
                     }

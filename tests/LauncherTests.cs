@@ -143,7 +143,7 @@ namespace MacroWin_Launcher.Tests
         {
             Assert.True(listener.Pending());
             using (TcpClient client = listener.AcceptTcpClient())
-            using (StreamReader reader = new StreamReader(client.GetStream(), Encoding.ASCII))
+            using (StreamReader reader = new StreamReader(client.GetStream(), Encoding.UTF8))
             {
                 return reader.ReadToEnd();
             }

@@ -18,8 +18,8 @@ TcpListener listener = new TcpListener(IPAddress.Loopback, 24442);
 listener.Start();
 while (true)
 {
-    // The launcher sends raw ASCII with no length prefix, so a message ends when the connection closes.
+    // The launcher sends raw UTF-8 with no length prefix, so a message ends when the connection closes.
     using TcpClient client = listener.AcceptTcpClient();
-    using StreamReader reader = new StreamReader(client.GetStream(), Encoding.ASCII);
+    using StreamReader reader = new StreamReader(client.GetStream(), Encoding.UTF8);
     Console.WriteLine("message: " + reader.ReadToEnd());
 }
