@@ -29,8 +29,8 @@ namespace MacroWin_Launcher
                     client = new TcpClient();
                     IAsyncResult result = client.BeginConnect(IPAddress.Parse("127.0.0.1"), 24442, null, null);
 
-                    bool success1 = result.AsyncWaitHandle.WaitOne(TimeSpan.FromMilliseconds(2000));
-                    if (!success1)
+                    bool connected = result.AsyncWaitHandle.WaitOne(TimeSpan.FromMilliseconds(2000));
+                    if (!connected)
                     {
                         throw new Exception();
                     }
@@ -41,8 +41,8 @@ namespace MacroWin_Launcher
 
                     // The message is sent as raw UTF-8 with no length prefix, so the receiver
                     // reads until the connection closes.
-                    byte[] length = Encoding.UTF8.GetBytes(message);
-                    stream.Write(length, 0, length.Length);
+                    byte[] bytes = Encoding.UTF8.GetBytes(message);
+                    stream.Write(bytes, 0, bytes.Length);
 
                     client.Close();
 
