@@ -61,7 +61,7 @@ namespace MacroWin_Launcher
             string result = "";
             foreach (char c in text)
             {
-                result += (int)(c);
+                result += (int)c;
             }
             return result;
         }

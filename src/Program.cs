@@ -84,11 +84,11 @@ namespace MacroWin_Launcher
                         args_list.Remove("-steampt");
                         // "-steampt" chooses which Steam app id to launch and is removed before
                         // the remaining arguments are passed on.
-                        args_str = "-silent -applaunch 2481580 -steam " + string.Join(" ", args_list.Select(QuoteArgument)); ;
+                        args_str = "-silent -applaunch 2481580 -steam " + string.Join(" ", args_list.Select(QuoteArgument));
                     }
                     else
                     {
-                        args_str = "-silent -applaunch 2480630 -steam " + string.Join(" ", args_list.Select(QuoteArgument)); ;
+                        args_str = "-silent -applaunch 2480630 -steam " + string.Join(" ", args_list.Select(QuoteArgument));
 
                     }
 
